@@ -23,11 +23,16 @@ internal static class Program
         }
 
         // These settings must come before the first window is created.
+#if NETCOREAPP
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // Blocks until the main window closes.
-        Application.Run(new MainForm(openDemo: demoGui));
+        Application.Run(new MainForm(demoGui,
+            new ScanOrchestrator(demoGui ? new DemoServerAuditor() : new WindowsServerAuditor()),
+            demoGui ? new DirectOnlyGroupResolver() : new WindowsGroupResolver(),
+            demoGui ? new UnavailableComputerDirectory() : new WindowsComputerDirectory()));
         return 0;
     }
 }

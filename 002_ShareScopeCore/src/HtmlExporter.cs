@@ -227,10 +227,10 @@ public static class HtmlExporter
 
         // Ampersands are replaced first. Otherwise the entities added by the later steps would be
         // encoded again, turning "<" into "&amp;lt;". Example: "a<b & c" becomes "a&lt;b &amp; c".
-        return value.Replace("&", "&amp;", System.StringComparison.Ordinal)
-            .Replace("<", "&lt;", System.StringComparison.Ordinal)
-            .Replace(">", "&gt;", System.StringComparison.Ordinal)
-            .Replace("\"", "&quot;", System.StringComparison.Ordinal);
+        return value.Replace("&", "&amp;")
+            .Replace("<", "&lt;")
+            .Replace(">", "&gt;")
+            .Replace("\"", "&quot;");
     }
 
     private static void Card(StringBuilder builder, string label, string value)

@@ -32,7 +32,7 @@ public static class RiskAnalyzer
 
         // Only these disk kinds get the root NTFS-unread and root-inheritance checks. Other kinds
         // skip both.
-        var isDrive = share.Kind is ShareKind.Disk or ShareKind.AdministrativeDrive or ShareKind.Hidden;
+        var isDrive = share.Kind is ShareKind.Disk or ShareKind.Admin or ShareKind.Special;
         var driveNtfsUnread = isDrive && !ntfsAcl.ReadSucceeded;
         if (driveNtfsUnread)
         {

@@ -61,7 +61,7 @@ public sealed class ScanOrchestrator : IAuditSession
                 cancellationToken.ThrowIfCancellationRequested();
                 // Reports from concurrent servers can interleave, so the counts are not guaranteed
                 // to arrive in increasing order.
-                progress?.Report(new ScanProgress("Reading shares on " + server, Volatile.Read(in completed), total));
+                progress?.Report(new ScanProgress("Reading shares on " + server, Volatile.Read(ref completed), total));
                 // A synchronous throw from the auditor, as on unsupported platforms, is caught
                 // below and becomes one issue per server.
                 foreach (var share in await _auditor.AuditServerAsync(server, request.HideAdminAndHidden, request.SubfolderDepth, progress, cancellationToken).ConfigureAwait(false))

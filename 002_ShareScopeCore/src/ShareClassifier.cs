@@ -12,7 +12,7 @@ public static class ShareClassifier
         "PRINT$"
     };
 
-    public static bool IsHidden(string? name) => !string.IsNullOrEmpty(name) && name.EndsWith('$');
+    public static bool IsHidden(string? name) => !string.IsNullOrEmpty(name) && name.EndsWith("$", System.StringComparison.Ordinal);
 
     public static bool IsAdministrative(string? name)
     {

@@ -29,13 +29,13 @@ public static class TargetListParser
 
         var rows = new List<List<string>>();
         // Turns CRLF and lone CR into LF, so exports from any platform split the same way.
-        var lines = text.Replace("\r\n", "\n", System.StringComparison.Ordinal).Replace('\r', '\n').Split('\n');
+        var lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
         foreach (var rawLine in lines)
         {
             var line = rawLine.Trim();
             // Blank lines and lines starting with "#" or "//" are treated as comments and never
             // become rows.
-            if (line.Length == 0 || line.StartsWith('#') || line.StartsWith("//", System.StringComparison.Ordinal))
+            if (line.Length == 0 || line.StartsWith("#", System.StringComparison.Ordinal) || line.StartsWith("//", System.StringComparison.Ordinal))
             {
                 continue;
             }

@@ -169,7 +169,7 @@ internal static class NtfsAclReader
     {
         try
         {
-            string relative = Path.GetRelativePath(root, full);
+            string relative = full.Substring(root.Length).TrimStart('\\', '/');
             // Falls back to the full path if no relative form is produced.
             return string.IsNullOrWhiteSpace(relative) ? full : relative;
         }

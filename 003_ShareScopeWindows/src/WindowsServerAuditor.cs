@@ -73,8 +73,8 @@ public sealed class WindowsServerAuditor : IServerAuditor
         // Only these kinds have a path whose NTFS ACL is read. Other kinds keep the NotApplicable
         // snapshot.
         bool reachable = share.Kind == ShareKind.Disk ||
-                         share.Kind == ShareKind.PrintQueue ||
-                         share.Kind == ShareKind.Device;
+                         share.Kind == ShareKind.Printer ||
+                         share.Kind == ShareKind.Special;
 
         if (reachable)
         {
@@ -110,7 +110,7 @@ public sealed class WindowsServerAuditor : IServerAuditor
                     // subfolder results are included.
                     var findings = new List<RiskFinding>(partial.Findings)
                     {
-                        new(RiskSeverity.Warning, "SUBFOLDER_WALK_FAILED",
+                        new(RiskSeverity.Review, "SUBFOLDER_WALK_FAILED",
                             "Subfolder walk did not finish",
                             "The subfolder walk stopped early. " + ex.Message, unc)
                     };

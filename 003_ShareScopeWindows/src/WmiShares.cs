@@ -51,8 +51,8 @@ internal static class WmiShares
         ManagementScope scope = Connect(server);
 
         // Backslashes and single quotes are escaped for the key value in the object path.
-        string escaped = share.Replace("\\", "\\\\", StringComparison.Ordinal)
-            .Replace("'", "\\'", StringComparison.Ordinal);
+        string escaped = share.Replace("\\", "\\\\")
+            .Replace("'", "\\'");
         // Escaping turns a\b into a\\b and it's into it\'s, so the key survives inside the single
         // quotes.
         ManagementPath coordinator = new($"Win32_LogicalShareSecuritySetting.Name='{escaped}'");
