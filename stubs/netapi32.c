@@ -46,15 +46,9 @@ typedef struct {
     wchar *passwd;
 } share_info_2;
 
+/* SHARE_INFO_502 begins with the fields of SHARE_INFO_2. */
 typedef struct {
-    wchar *netname;
-    uint32_t type;
-    wchar *remark;
-    uint32_t permissions;
-    uint32_t max_uses;
-    uint32_t current_uses;
-    wchar *path;
-    wchar *passwd;
+    share_info_2 info;
     uint32_t reserved;
     void *security_descriptor;
 } share_info_502;
@@ -395,10 +389,8 @@ int NetShareGetInfo(const wchar *server, const wchar *netname, int level, void *
             return ERROR_NOT_ENOUGH_MEMORY;
         }
 
-        share_info_2 head;
         char *cursor = (char *)(info + 1);
-        fill_info(share, &cursor, &head);
-        memcpy(info, &head, sizeof head);
+        fill_info(share, &cursor, &info->info);
         info->reserved = 0;
         info->security_descriptor = (char *)info + descriptor_offset;
         put_descriptor(share, info->security_descriptor);
