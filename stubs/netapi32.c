@@ -28,7 +28,6 @@
 #define NERR_NET_NAME_NOT_FOUND 2310
 
 #define MAX_FIELDS 64
-#define MAX_SHARES 256
 #define SE_DACL_PRESENT 0x0004
 #define SE_SELF_RELATIVE 0x8000
 
@@ -60,8 +59,9 @@ typedef struct {
 
 typedef struct {
     char *text;
-    share_line lines[MAX_SHARES];
+    share_line *lines;
     int count;
+    int capacity;
 } share_file;
 
 /* Reads and splits the share file; a missing file serves no server at all. */
@@ -70,7 +70,9 @@ static void load(share_file *file)
     const char *name = getenv("SHARESCOPE_STUB_SHARES");
     FILE *stream = name ? fopen(name, "rb") : NULL;
     file->text = NULL;
+    file->lines = NULL;
     file->count = 0;
+    file->capacity = 0;
     if (!stream) {
         return;
     }
@@ -89,10 +91,19 @@ static void load(share_file *file)
 
     /* strtok_r: the auditor reads several servers at once, from several threads. */
     char *state = NULL;
-    for (char *line = strtok_r(file->text, "\r\n", &state); line && file->count < MAX_SHARES;
+    for (char *line = strtok_r(file->text, "\r\n", &state); line;
          line = strtok_r(NULL, "\r\n", &state)) {
         if (line[0] == '#' || line[strspn(line, " \t")] == '\0') {
             continue;
+        }
+        if (file->count == file->capacity) {
+            int capacity = file->capacity ? file->capacity * 2 : 64;
+            share_line *lines = realloc(file->lines, (size_t)capacity * sizeof *lines);
+            if (!lines) {
+                break;
+            }
+            file->lines = lines;
+            file->capacity = capacity;
         }
 
         share_line *share = &file->lines[file->count];
@@ -109,6 +120,12 @@ static void load(share_file *file)
             file->count++;
         }
     }
+}
+
+static void release(share_file *file)
+{
+    free(file->lines);
+    free(file->text);
 }
 
 static int same_text(const char *left, const char *right)
@@ -311,7 +328,6 @@ int NetShareEnum(const wchar *server, int level, void **buffer, int prefmaxlen, 
     int *totalentries, int *resume)
 {
     share_file file;
-    share_line *found[MAX_SHARES];
     char name[256];
     int count = 0;
     size_t size = 0;
@@ -328,26 +344,28 @@ int NetShareEnum(const wchar *server, int level, void **buffer, int prefmaxlen, 
     server_name(server, name, sizeof name);
     for (int i = 0; i < file.count; i++) {
         if (same_text(file.lines[i].fields[0], name)) {
-            found[count++] = &file.lines[i];
+            count++;
             size += sizeof(share_info_2) + string_bytes(&file.lines[i]);
         }
     }
     if (count == 0) {
-        free(file.text);
+        release(&file);
         return ERROR_BAD_NETPATH;
     }
 
     /* One buffer holds the records and then their strings, so NetApiBufferFree frees it all. */
     share_info_2 *records = malloc(size);
     if (!records) {
-        free(file.text);
+        release(&file);
         return ERROR_NOT_ENOUGH_MEMORY;
     }
     char *cursor = (char *)(records + count);
-    for (int i = 0; i < count; i++) {
-        fill_info(found[i], &cursor, &records[i]);
+    for (int i = 0, filled = 0; i < file.count; i++) {
+        if (same_text(file.lines[i].fields[0], name)) {
+            fill_info(&file.lines[i], &cursor, &records[filled++]);
+        }
     }
-    free(file.text);
+    release(&file);
 
     *buffer = records;
     *entriesread = count;
@@ -371,7 +389,7 @@ int NetShareGetInfo(const wchar *server, const wchar *netname, int level, void *
     server_name(server, name, sizeof name);
     server_name(netname, share_name, sizeof share_name);
     if (!server_known(&file, name)) {
-        free(file.text);
+        release(&file);
         return ERROR_BAD_NETPATH;
     }
 
@@ -385,7 +403,7 @@ int NetShareGetInfo(const wchar *server, const wchar *netname, int level, void *
         size_t descriptor_offset = (sizeof(share_info_502) + strings + 7) & ~(size_t)7;
         share_info_502 *info = malloc(descriptor_offset + put_descriptor(share, NULL));
         if (!info) {
-            free(file.text);
+            release(&file);
             return ERROR_NOT_ENOUGH_MEMORY;
         }
 
@@ -394,12 +412,12 @@ int NetShareGetInfo(const wchar *server, const wchar *netname, int level, void *
         info->reserved = 0;
         info->security_descriptor = (char *)info + descriptor_offset;
         put_descriptor(share, info->security_descriptor);
-        free(file.text);
+        release(&file);
         *buffer = info;
         return NERR_SUCCESS;
     }
 
-    free(file.text);
+    release(&file);
     return NERR_NET_NAME_NOT_FOUND;
 }
 
