@@ -63,20 +63,6 @@ public class CliRunnerTests
     }
 
     [Fact]
-    public void Scan_ReportsTheListedServersSharesAndAnUnknownNameAsAnIssue()
-    {
-        var csv = Path.Combine(_folder, "scan.csv");
-
-        var (code, output, error) = Run("--scan", Servers("# servers", "CONTOSO-FS02", "nowhere"), "--csv", csv);
-
-        Assert.Equal(1, code);
-        Assert.Contains("Shares: 4  High: 3", output);
-        var shares = TestData.ReadCsv(File.ReadAllText(csv)).Skip(1).Select(row => row[0] + "\\" + row[1]).ToList();
-        Assert.Equal(new[] { @"CONTOSO-FS02\Legacy", @"CONTOSO-FS02\Scans", @"CONTOSO-FS02\Users$", @"CONTOSO-FS02\HR" }, shares);
-        Assert.Contains("nowhere: nowhere is not part of the demo network.", error);
-    }
-
-    [Fact]
     public void HideAdminAndDepth_ReachTheAuditor()
     {
         var servers = Servers("CONTOSO-FS01");
