@@ -58,7 +58,7 @@ public class WindowsServerAuditorTests
         Assert.False(disk.NtfsAcl.ReadSucceeded);
         Assert.Contains(disk.Findings, f => f.Code == "NTFS_ACL_UNREAD");
         var ipc = Share(audits, "IPC$");
-        Assert.Equal(AclSnapshot.NotApplicable().ReadSucceeded, ipc.NtfsAcl.ReadSucceeded);
+        Assert.Equal(AclSnapshot.NotApplicable() with { Entries = ipc.NtfsAcl.Entries }, ipc.NtfsAcl);
         Assert.Empty(ipc.NtfsAcl.Entries);
         Assert.DoesNotContain(ipc.Findings, f => f.Code == "NTFS_ACL_UNREAD");
     }
