@@ -39,19 +39,22 @@ public sealed class WindowsGroupResolver : IGroupMembershipResolver
             // name.
             if (principal is UserPrincipal user)
             {
-                PrincipalSearchResult<Principal>? groups = null;
+                List<Principal>? groups = null;
                 try
                 {
                     // GetAuthorizationGroups includes nested security groups. GetGroups, the
                     // fallback, gives direct memberships only. If both fail, only the user's own
-                    // name is kept.
-                    groups = user.GetAuthorizationGroups();
+                    // name is kept. Each result is read in full here, because a group that cannot
+                    // be resolved fails while the result is enumerated, not when it is returned.
+                    using var found = user.GetAuthorizationGroups();
+                    groups = found.ToList();
                 }
                 catch
                 {
                     try
                     {
-                        groups = principal.GetGroups();
+                        using var found = principal.GetGroups();
+                        groups = found.ToList();
                     }
                     catch
                     {
@@ -61,15 +64,12 @@ public sealed class WindowsGroupResolver : IGroupMembershipResolver
 
                 if (groups != null)
                 {
-                    using (groups)
+                    foreach (var group in groups)
                     {
-                        foreach (var group in groups)
+                        // Each group principal is disposed once its name is taken.
+                        using (group)
                         {
-                            // Each group principal is disposed once its name is taken.
-                            using (group)
-                            {
-                                AddName(names, group);
-                            }
+                            AddName(names, group);
                         }
                     }
                 }

@@ -24,7 +24,8 @@ internal static class WmiShares
         List<ShareInfo> shares = new();
 
         // Each share object is disposed inside the loop, so none outlives its iteration.
-        foreach (ManagementObject share in searcher.Get())
+        using ManagementObjectCollection results = searcher.Get();
+        foreach (ManagementObject share in results)
         {
             using (share)
             {
