@@ -186,7 +186,11 @@ namespace ShareScope
             var html = Theme.Secondary("Export HTML");
             html.Click += (_, _) => Export(true);
             var about = Theme.Secondary("About");
-            about.Click += (_, _) => new AboutForm().ShowDialog(this);
+            about.Click += (_, _) =>
+            {
+                using var dialog = new AboutForm();
+                dialog.ShowDialog(this);
+            };
 
             _hideAdmin.Text = "Hide admin and hidden shares";
             _hideAdmin.AutoSize = true;
@@ -849,8 +853,12 @@ namespace ShareScope
             };
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             var names = _targets.Items.Cast<object>().Select(item => item.ToString() ?? "");
-            File.WriteAllText(dialog.FileName, TargetListParser.Format(names));
-            _status.Text = "Target list saved.";
+            try
+            {
+                File.WriteAllText(dialog.FileName, TargetListParser.Format(names));
+                _status.Text = "Target list saved.";
+            }
+            catch (Exception error) { MessageBox.Show(this, error.Message, "ShareScope", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
 
         private void LoadTargets()
