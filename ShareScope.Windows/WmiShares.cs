@@ -56,9 +56,9 @@ internal static class WmiShares
             .Replace("'", "\\'");
         // Escaping turns a\b into a\\b and it's into it\'s, so the key survives inside the single
         // quotes.
-        ManagementPath coordinator = new($"Win32_LogicalShareSecuritySetting.Name='{escaped}'");
+        ManagementPath path = new($"Win32_LogicalShareSecuritySetting.Name='{escaped}'");
 
-        using ManagementObject security = new(scope, coordinator, null);
+        using ManagementObject security = new(scope, path, null);
         // A share that does not exist surfaces here as an exception, not as a Failed snapshot.
         security.Get();
 
@@ -101,8 +101,8 @@ internal static class WmiShares
                 ? domain + "\\" + name
                 : name;
 
-            bool resolved_ = !string.IsNullOrWhiteSpace(friendly);
-            if (!resolved_)
+            bool resolved = !string.IsNullOrWhiteSpace(friendly);
+            if (!resolved)
             {
                 // Fallback order is SID string, then Unknown. In both cases the entry is marked
                 // unresolved.
@@ -115,10 +115,10 @@ internal static class WmiShares
             int inheritFlags = 0;
             int propagationFlags = 0;
             // The two inherit bits swap places: ACE bit 0x02 becomes 0x1 and bit 0x01 becomes 0x2.
-            if ((flags & 0x02) != 0) inheritFlags |= 0x1; // CONTAINER_INHERIT
-            if ((flags & 0x01) != 0) inheritFlags |= 0x2; // OBJECT_INHERIT
-            if ((flags & 0x04) != 0) propagationFlags |= 0x1; // NO_PROPAGATE_INHERIT
-            if ((flags & 0x08) != 0) propagationFlags |= 0x2; // INHERIT_ONLY
+            if ((flags & 0x02) != 0) inheritFlags |= AppliesToFormatter.ContainerInherit;
+            if ((flags & 0x01) != 0) inheritFlags |= AppliesToFormatter.ObjectInherit;
+            if ((flags & 0x04) != 0) propagationFlags |= AppliesToFormatter.NoPropagateInherit;
+            if ((flags & 0x08) != 0) propagationFlags |= AppliesToFormatter.InheritOnly;
 
             uint aceType = ToUInt(ace["AceType"]);
             // Every ACE type other than 1 is reported as Allow.
@@ -126,7 +126,7 @@ internal static class WmiShares
 
             entries.Add(new AccessEntry(
                 friendly!,
-                resolved_,
+                resolved,
                 sidString,
                 RightsSummarizer.Summarize(ToUInt(ace["AccessMask"]), PermissionLayer.Share),
                 effect,
