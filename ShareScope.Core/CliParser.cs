@@ -28,9 +28,9 @@ public static class CliParser
     public const int MaxDepth = 10;
 
     public static string HelpText { get; } =
-        "ShareScope 1.0.0\n" +
-        "Audit SMB shares and spot risky access\n" +
-        "ShareScope is read-only. It never changes share permissions, NTFS permissions, ownership, or files.\n" +
+        AppInfo.Name + " " + AppInfo.Version + "\n" +
+        AppInfo.Tagline + "\n" +
+        AppInfo.ReadOnlyStatement + "\n" +
         "\n" +
         "Usage:\n" +
         "  ShareScope.exe\n" +

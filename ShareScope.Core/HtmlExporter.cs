@@ -58,19 +58,19 @@ public static class HtmlExporter
         builder.AppendLine("<head>");
         builder.AppendLine("<meta charset=\"utf-8\"/>");
         builder.AppendLine("<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\"/>");
-        builder.AppendLine($"<title>{Encode("ShareScope")} audit report</title>");
+        builder.AppendLine($"<title>{Encode(AppInfo.Name)} audit report</title>");
         builder.AppendLine("<style>");
         builder.AppendLine(Css);
         builder.AppendLine("</style>");
         builder.AppendLine("</head>");
         builder.AppendLine("<body>");
         builder.AppendLine("<header>");
-        builder.AppendLine($"<div><h1>{Encode("ShareScope")}</h1><p>{Encode("Audit SMB shares and spot risky access")}</p></div>");
-        builder.AppendLine($"<div class=\"version\">v{Encode("1.0.0")}</div>");
+        builder.AppendLine($"<div><h1>{Encode(AppInfo.Name)}</h1><p>{Encode(AppInfo.Tagline)}</p></div>");
+        builder.AppendLine($"<div class=\"version\">v{Encode(AppInfo.Version)}</div>");
         builder.AppendLine("</header>");
         builder.AppendLine("<main>");
         builder.AppendLine(
-            $"<p class=\"meta\">Generated {Encode(timestamp.ToString("yyyy-MM-dd HH:mm"))}. {Encode("ShareScope is read-only. It never changes share permissions, NTFS permissions, ownership, or files.")}</p>");
+            $"<p class=\"meta\">Generated {Encode(timestamp.ToString("yyyy-MM-dd HH:mm"))}. {Encode(AppInfo.ReadOnlyStatement)}</p>");
         builder.AppendLine("<section class=\"cards\">");
         Card(builder, "Servers", servers.ToString());
         Card(builder, "Shares", outcome.Shares.Count.ToString());
@@ -195,7 +195,7 @@ public static class HtmlExporter
         }
 
         builder.AppendLine("</main>");
-        builder.AppendLine($"<footer>{Encode("ShareScope")} {Encode("1.0.0")}. {Encode("ShareScope is read-only. It never changes share permissions, NTFS permissions, ownership, or files.")}</footer>");
+        builder.AppendLine($"<footer>{Encode(AppInfo.Name)} {Encode(AppInfo.Version)}. {Encode(AppInfo.ReadOnlyStatement)}</footer>");
         builder.AppendLine("</body></html>");
         return builder.ToString();
     }

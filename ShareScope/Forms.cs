@@ -97,7 +97,7 @@ internal sealed class AboutForm : Form
         };
         Label title = new()
         {
-            Text = "ShareScope  v1.0.0",
+            Text = AppInfo.Name + "  v" + AppInfo.Version,
             ForeColor = Color.White,
             Font = Theme.Title,
             AutoSize = true,
@@ -106,7 +106,7 @@ internal sealed class AboutForm : Form
         };
         Label tagline = new()
         {
-            Text = "Audit SMB shares and spot risky access",
+            Text = AppInfo.Tagline,
             ForeColor = Color.FromArgb(203, 213, 225),
             AutoSize = true,
             Dock = DockStyle.Top,

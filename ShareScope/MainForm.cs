@@ -123,7 +123,7 @@ namespace ShareScope
             var badge = new MarkBadge { Location = new Point(16, 18), Size = new Size(40, 40) };
             var title = new Label
             {
-                Text = "ShareScope",
+                Text = AppInfo.Name,
                 Font = Theme.Title,
                 ForeColor = Color.White,
                 AutoSize = true,
@@ -132,7 +132,7 @@ namespace ShareScope
             };
             var tagline = new Label
             {
-                Text = "Audit SMB shares and spot risky access",
+                Text = AppInfo.Tagline,
                 Font = Theme.Tagline,
                 ForeColor = Color.FromArgb(203, 213, 225),
                 AutoSize = true,
@@ -141,7 +141,7 @@ namespace ShareScope
             };
             var version = new Label
             {
-                Text = "v1.0.0",
+                Text = "v" + AppInfo.Version,
                 Font = Theme.UiBold,
                 ForeColor = Color.FromArgb(153, 246, 228),
                 AutoSize = true,
@@ -209,7 +209,7 @@ namespace ShareScope
                 Font = Theme.Ui
             };
             _depth.Minimum = 1;
-            _depth.Maximum = 10;
+            _depth.Maximum = CliParser.MaxDepth;
             _depth.Width = 56;
             _depth.Margin = new Padding(2, 6, 4, 4);
             _depth.Font = Theme.Ui;
