@@ -105,7 +105,7 @@ public static class RightsSummarizer
 
         // && binds tighter than ||, so each side carries its own !hasRead test. GenericWrite alone
         // becomes 0x0012_0116, then 0x0002_0116 after masking, and lands on the second side.
-        if (relevant == Write && !hasRead || relevant == (ReadControl | 0x0000_0116) && !hasRead)
+        if (relevant == Write && !hasRead || relevant == (ReadControl | Write) && !hasRead)
         {
             return Make("Write", false, false, true, false, false);
         }

@@ -122,7 +122,7 @@ internal sealed class AboutForm : Form
             Dock = DockStyle.Fill,
             AutoSize = false,
             Padding = new Padding(16),
-            Text = string.Join(Environment.NewLine + Environment.NewLine, (string[])
+            Text = string.Join(Environment.NewLine + Environment.NewLine,
             [
                 "ShareScope audits SMB file shares and the permissions on them, then "
                 + "flags access that is broader than it should be.",
